@@ -194,20 +194,20 @@ namespace BarraEstadosGM
                     using (StreamReader r = new StreamReader(e.Response.GetResponseStream(), Encoding.UTF8))
                         respuesta = r.ReadToEnd();
                 }
-                Dictionary<string, object> r2 = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(respuesta);
-                object clave;
+                Dictionary<string, object> resultado = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(respuesta);
+                object valor;
                 // Success means only a non-empty "clave"; any other reply, including a 200 without
                 // it, falls through to the error message.
-                if (r2 != null && r2.TryGetValue("clave", out clave) && clave != null && Convert.ToString(clave) != "")
+                if (resultado != null && resultado.TryGetValue("clave", out valor) && valor != null && Convert.ToString(valor) != "")
                 {
-                    Clave = Convert.ToString(clave);
+                    Clave = Convert.ToString(valor);
                     DialogResult = DialogResult.OK;
                     Close();
                     return;
                 }
                 // The server's "error" text replaces the default connection message only when
                 // present; an unparseable body lands in the catch below and keeps the default.
-                if (r2 != null && r2.TryGetValue("error", out clave) && clave != null) error = Convert.ToString(clave);
+                if (resultado != null && resultado.TryGetValue("error", out valor) && valor != null) error = Convert.ToString(valor);
             }
             catch (Exception) { }
             // Every failure path reaches these lines, so the button and cursor are restored and
